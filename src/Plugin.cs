@@ -24,6 +24,11 @@ using UnityEngine.SceneManagement;
 namespace AeroLTPlus
 {
     /// <summary>
+    /// The menu language; the Language setting's list index is cast straight to it.
+    /// </summary>
+    internal enum UiLanguage { Game, English, Russian }
+
+    /// <summary>
     /// Binds every setting to the plugin's config file once, at construction; other code reads each
     /// entry's Value when needed, so it always gets the current setting.
     /// </summary>
@@ -111,7 +116,7 @@ namespace AeroLTPlus
                 try
                 {
                     if (!File.Exists(path)) return fallback;
-                    T value = JsonFiles.Decode<T>(JsonFiles.Read(path));
+                    T value = JsonFiles.Decode<T>(JsonFiles.Read(path, JsonFiles.LibraryLimit), JsonFiles.LibraryLimit);
                     validate(value);
                     return value;
                 }
@@ -132,9 +137,9 @@ namespace AeroLTPlus
         internal void UpdateBuilds(Action<Library> edit)
         {
             if (BuildsError != null) throw new InvalidDataException(BuildsError);
-            Library copy = JsonFiles.Decode<Library>(JsonFiles.Encode(Builds));
+            Library copy = JsonFiles.Decode<Library>(JsonFiles.Encode(Builds, JsonFiles.LibraryLimit), JsonFiles.LibraryLimit);
             edit(copy); copy.Validate();
-            JsonFiles.Write(buildFile, JsonFiles.Encode(copy));
+            JsonFiles.Write(buildFile, JsonFiles.Encode(copy, JsonFiles.LibraryLimit), true);
             Builds = copy;
         }
 
@@ -145,9 +150,9 @@ namespace AeroLTPlus
         internal void UpdateAim(Action<AimPresets> edit)
         {
             if (AimError != null) throw new InvalidDataException(AimError);
-            AimPresets copy = JsonFiles.Decode<AimPresets>(JsonFiles.Encode(Presets));
+            AimPresets copy = JsonFiles.Decode<AimPresets>(JsonFiles.Encode(Presets, JsonFiles.LibraryLimit), JsonFiles.LibraryLimit);
             edit(copy); copy.Validate();
-            JsonFiles.Write(aimFile, JsonFiles.Encode(copy));
+            JsonFiles.Write(aimFile, JsonFiles.Encode(copy, JsonFiles.LibraryLimit), true);
             Presets = copy;
             AimRevision++;
         }
@@ -240,7 +245,7 @@ namespace AeroLTPlus
         {
             AimAssist.AimPhase.Disabled => Pick("Off", "Выключен"),
             AimAssist.AimPhase.Unavailable => Pick("Unavailable", "Недоступен"),
-            AimAssist.AimPhase.NoCameraInput => Pick("Waiting for camera input", "Ожидание управления камерой"),
+            AimAssist.AimPhase.Inactive => Pick("Waiting for camera input", "Ожидание управления камерой"),
             AimAssist.AimPhase.Network => Pick("Paused in this lobby", "Пауза в этом лобби"),
             AimAssist.AimPhase.Interface => Pick("Paused in menus", "Пауза в меню"),
             AimAssist.AimPhase.Vehicle => Pick("Camera controlled by the game", "Камерой управляет игра"),
@@ -249,10 +254,10 @@ namespace AeroLTPlus
             AimAssist.AimPhase.PresetDisabled => Pick("Disabled by preset or scope settings", "Отключён в пресете или прицеле"),
             AimAssist.AimPhase.ZeroStrength => Pick("Strength is 0%", "Сила 0%"),
             AimAssist.AimPhase.Sprint => Pick("Paused while sprinting", "Пауза при спринте"),
-            AimAssist.AimPhase.HoldKey => Pick($"Hold {config.ActivationKey.Value}", $"Удерживайте {config.ActivationKey.Value}"),
-            AimAssist.AimPhase.Attacking => Pick("Waiting for an attack", "Ждёт нажатия атаки"),
-            AimAssist.AimPhase.Searching => Pick("No eligible target in the cone", "В круге нет подходящей цели"),
-            AimAssist.AimPhase.Obstructed => Pick("No visible target in the cone", "В круге нет видимой цели"),
+            AimAssist.AimPhase.WaitingForKey => Pick($"Hold {config.ActivationKey.Value}", $"Удерживайте {config.ActivationKey.Value}"),
+            AimAssist.AimPhase.WaitingForAttack => Pick("Waiting for an attack", "Ждёт нажатия атаки"),
+            AimAssist.AimPhase.Locating => Pick("No eligible target in the cone", "В круге нет подходящей цели"),
+            AimAssist.AimPhase.NoCandidate => Pick("No visible target in the cone", "В круге нет видимой цели"),
             AimAssist.AimPhase.Aligned => Pick("Target acquired", "Цель захвачена"),
             AimAssist.AimPhase.Correcting => Pick("Correcting", "Корректирует"),
             _ => Pick("Waiting for the local player", "Ожидание персонажа")

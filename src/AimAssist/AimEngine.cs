@@ -632,4 +632,14 @@ namespace AeroLTPlus.AimAssist
 
         private delegate Vector3 PivotGetter(CameraModePlayerBasic camera, in CameraModeBase.CameraModeContext context);
     }
+
+    /// <summary>
+    /// What the aim is doing; Localization.Aim gives each its status text.
+    /// </summary>
+    internal enum AimPhase
+    {
+        NoPlayer, Disabled, Unavailable, Inactive, Network, Interface, Vehicle, Interacting, Reload,
+        PresetDisabled, ZeroStrength, Sprint, WaitingForKey, WaitingForAttack, Locating, NoCandidate,
+        Aligned, Correcting
+    }
 }

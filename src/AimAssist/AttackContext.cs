@@ -36,4 +36,14 @@ namespace AeroLTPlus.AimAssist
             Blocked = blocked;
         }
     }
+
+    /// <summary>
+    /// How a skill delivers its hit; anything not listed fires a projectile.
+    /// </summary>
+    internal enum AttackKind { Projectile, HitScan, Beam, ArrowRain, Guided, Melee }
+
+    /// <summary>
+    /// The Railgunner scope: Pausing while it goes up or down, then Light or Heavy.
+    /// </summary>
+    internal enum RailPhase { None, Pausing, Light, Heavy }
 }

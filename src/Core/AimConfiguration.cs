@@ -13,6 +13,15 @@ using System.Runtime.Serialization;
 
 namespace AeroLTPlus.Core;
 
+/// <summary>
+/// The menus cast their list index straight to these enums, so the member order is fixed.
+/// </summary>
+internal enum SkillSlot { General, Primary, Secondary, Utility, Special }
+internal enum Activation { Always, HoldKey, Attacking }
+internal enum Priority { Crosshair, Distance, Elite, Boss, LowestHealth }
+internal enum TargetPoint { BodyCenter, NearestHurtBox, WeakPoint }
+internal enum WeakMode { Required, PreferWeakPoints, Any }
+
 [DataContract]
 internal sealed class AimOptions
 {
@@ -114,7 +123,7 @@ internal sealed class AimPreset
     /// override, and the last match wins. The scope layer is applied to the copy, so stored options
     /// never change.
     /// </summary>
-    internal AimOptions Resolve(string survivor, SkillSlot slot, bool scoped)
+    internal AimOptions Resolve(string survivor, SkillSlot slot, bool scoped = false)
     {
         var effective = Global;
         if (!string.IsNullOrEmpty(survivor))

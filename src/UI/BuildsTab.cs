@@ -15,7 +15,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using UniverseLib.UI;
 using AeroLTPlus.Core;
-using AeroLTPlus.ItemTracker.Catalog;
+using AeroLTPlus.ItemTracker;
 using Entry = AeroLTPlus.ItemTracker.Catalog.Entry;
 #pragma warning disable CS0618
 

@@ -216,7 +216,7 @@ internal abstract class MenuSection : IDisposable
             control.AddComponent<HelpHover>().Configure(helpLine, message);
     }
     protected Text Header(GameObject root, string caption) => Label(root, caption, 17, new Color(.55f, .88f, .98f), 28);
-    internal static Text Label(GameObject root, string caption, int size = 14, Color color = default, int height = 22)
+    internal static Text Label(GameObject root, string caption = "", int size = 14, Color color = default, int height = 22)
     {
         Text label = UIFactory.CreateLabel(root, "Text", caption, TextAnchor.MiddleLeft, color, false, size);
         // Labels take no pointer raycasts, so they never intercept hovers or clicks meant for
