@@ -71,11 +71,11 @@ namespace Example
                 case "show": menu = AeroltAPI.MenuOpen; break;
                 case "menu": AeroltAPI.OpenMenu(); world.Step(); menu = true; break;
                 case "close": AeroltAPI.CloseMenu(); world.Step(); break;
-                case "click": world.Click(N(words, 1)); menu = true; break;
-                case "toggle": world.Toggle(N(words, 1)); menu = true; break;
-                case "hover": world.Hover(N(words, 1)); menu = true; break;
-                case "pick": world.Pick(N(words, 1), N(words, 2)); menu = true; break;
-                case "type": world.Type(N(words, 1), Rest(words, 2)); menu = true; break;
+                case "click": world.Click(N(words, 1)); world.Step(); menu = true; break;
+                case "toggle": world.Toggle(N(words, 1)); world.Step(); menu = true; break;
+                case "hover": world.Hover(N(words, 1)); world.Step(); menu = true; break;
+                case "pick": world.Pick(N(words, 1), N(words, 2)); world.Step(); menu = true; break;
+                case "type": world.Type(N(words, 1), Rest(words, 2)); world.Step(); menu = true; break;
                 case "press": Input.pressed.Add(Key(words)); world.Step(); break;
                 case "hold": Input.held.Add(Key(words)); world.Step(); break;
                 case "release": Input.held.Remove(Key(words)); world.Step(); break;
