@@ -363,7 +363,7 @@ namespace Example
 
         public IEnumerable<string> EspLabels => Esp.drawn.Select(draw => $"{draw.label} {draw.color}");
 
-        public string Aimbot => $"Aerolt aimbot on the player: {PlayerAimbot.updates} updates, {PlayerAimbot.fixedUpdates} fixed, direction {(PlayerAimbot.TargetDirection?.ToString() ?? "none")}";
+        public string Aimbot => $"Aerolt aimbot on the player: {PlayerAimbot.updates} updates, {PlayerAimbot.fixedUpdates} fixed, direction {(PlayerAimbot.TargetDirection?.ToString() ?? "none")}; on {EnemyAimbot.name}: {EnemyAimbot.updates} updates, {EnemyAimbot.fixedUpdates} fixed";
 
         public string Status() => string.Join(Environment.NewLine, new[] { Camera, "Aim+: " + AimStatus, Overlay, Aimbot }
             .Concat(EspLabels.Select(label => "ESP: " + label)).Concat(new[] { "clipboard: " + GUIUtility.systemCopyBuffer.Length + " characters" }));

@@ -26,14 +26,14 @@ namespace AeroLTPlus.UI
         /// override key, and both fields keep their values across Rebuild. nextStatus holds the
         /// unscaled time before which Tick skips the status refresh.
         /// </summary>
-        string hero; Core.SkillSlot slot; Text status; float nextStatus;
+        string hero; Core.SkillSlot slot; Text status; Toggle enable; float nextStatus;
 
         protected override void Controls(GameObject root)
         {
             // The status label is created first and filled at once, so it is not blank until the
             // first Tick.
             status = Label(root, "", 14, default, 23); ShowStatus();
-            Toggle(root, L("Enable Aim Assist", "Включить помощь в наведении"), Settings.EnableAim,
+            enable = Toggle(root, L("Enable Aim Assist", "Включить помощь в наведении"), Settings.EnableAim,
                 L("Adds correction to your normal look input in an eligible run.", "Добавляет коррекцию к штатному управлению камерой в доступном забеге."));
             Toggle(root, L("Show Aim+ circle", "Показывать круг Aim+"), Settings.FovIndicator,
                 L("Draws the configured angle even when Aim+ has no target or is waiting for input.", "Показывает заданный угол, даже пока Aim+ ждёт нажатия или ищет цель."));
@@ -245,6 +245,8 @@ namespace AeroLTPlus.UI
             // Unity's bool check on status is false for a missing or destroyed label. An AimError
             // takes precedence over the normal status text.
             if (status) status.text = State.AimError ?? Plugin.Aim.StatusText(Plugin.Text, true);
+            // The quick toggle flips the setting in play, so the open page follows it here.
+            if (enable) enable.SetIsOnWithoutNotify(Settings.EnableAim.Value);
         }
     }
 }

@@ -252,7 +252,7 @@ internal abstract class MenuSection : IDisposable
     /// <summary>
     /// Binds a toggle directly to a bool config entry and writes the entry on each change.
     /// </summary>
-    protected void Toggle(GameObject root, string title, BepInEx.Configuration.ConfigEntry<bool> entry,
+    protected Toggle Toggle(GameObject root, string title, BepInEx.Configuration.ConfigEntry<bool> entry,
         string tooltip = null) => Toggle(root, title, entry.Value, value => entry.Value = value, tooltip);
     /// <summary>
     /// Builds an optionally labelled dropdown; options must be non-empty because options[0] is its
