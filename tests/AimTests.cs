@@ -13,7 +13,7 @@ namespace AeroLTPlus.Tests
     /// <summary>The aim assist in play, driven through the page and the world as a player would.</summary>
     public class AimTests
     {
-        /// <summary>Opens the menu, turns Aim+ on, applies the page edits given, then closes the menu for a frame.</summary>
+        /// <summary>Opens the menu for a frame, applies the page edits given, then closes it for a frame.</summary>
         static void Page(World world, params Action[] edits)
         {
             AeroltAPI.OpenMenu(); world.Step();
