@@ -85,9 +85,9 @@ namespace AeroLTPlus.UI
         {
             progressLabels.Clear();
             summary = null;
-            Toggle(root, L("Enable Build Planner", "Включить редактор сборок"), Settings.EnableBuilds, L("Keep build files and local progress available.", "Включает редактор и поддержку сохранённых сборок."));
+            Toggle(root, L("Enable Build Planner", "Включить редактор сборок"), Settings.EnableBuilds.Value, value => { Settings.EnableBuilds.Value = value; Rebuild(); }, L("Keep build files and local progress available.", "Включает редактор и поддержку сохранённых сборок."));
             Toggle(root, L("Enable item tracking", "Отслеживать предметы"), Settings.EnableTracker, L("Compare your current inventory with the selected active build.", "Сверяет собственный инвентарь с активной сборкой."));
-            // With builds disabled, only the two toggles are shown.
+            // With builds disabled, only the two toggles are shown; the first one rebuilds the tab.
             if (!Settings.EnableBuilds.Value) return;
             if (Plugin.BuildEspReady) Toggle(root, L("Star priority items in Aerolt ESP", "Отмечать приоритетные предметы в ESP"), Settings.ShowBuildPriorities, L("Adds ★ to outstanding high-priority items in the active build.", "Ставит ★ у предметов высокого приоритета, пока они нужны активной сборке."));
             if (State.BuildsError != null) Label(root, State.BuildsError, height: 45);
@@ -411,7 +411,7 @@ namespace AeroLTPlus.UI
         {
             preview = null; RenderPreview();
             try { preview = BuildSpec.Parse(source); }
-            catch (Exception error) { throw new InvalidDataException(L("Invalid build JSON. ", "Ошибка в JSON сборки. ") + error.GetBaseException().Message, error); }
+            catch (Exception error) { throw new InvalidDataException(L("Invalid build JSON. ", "Ошибка в JSON сборки. ") + error.GetBaseException().Message); }
             SetJson(source); RenderPreview(); Message(L("Review the pending import below.", "Проверьте предпросмотр импорта ниже."));
         }
         private void SetJson(string value) { json = value; jsonInput.SetTextWithoutNotify(value); }
