@@ -87,11 +87,8 @@ namespace Example
                     world.SetView(angles[0], angles[1]); world.Step(); break;
                 case "enemy":
                     var values = Rest(words, 2).Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(Float).ToArray();
-                    var enemy = world.Enemies[N(words, 1) - 1];
-                    var moved = new Vector3(values[0], values[1], values[2]) - enemy.transform.position;
-                    foreach (var box in enemy.hurtBoxGroup.hurtBoxes) box.transform.position += moved;
-                    enemy.transform.position += moved;
-                    enemy.characterMotor.velocity = values.Length >= 6 ? new Vector3(values[3], values[4], values[5]) : Vector3.zero;
+                    world.Place(world.Enemies[N(words, 1) - 1], new Vector3(values[0], values[1], values[2]),
+                        values.Length >= 6 ? new Vector3(values[3], values[4], values[5]) : Vector3.zero);
                     world.Step(); break;
                 case "give": world.Give(words[1], N(words, 2)); world.Step(); break;
                 case "take": world.Give(words[1], -N(words, 2)); world.Step(); break;

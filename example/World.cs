@@ -248,6 +248,14 @@ namespace Example
             }
         }
 
+        /// <summary>Moves an enemy, with its hurtboxes, to a point and gives it a speed.</summary>
+        public void Place(CharacterBody enemy, Vector3 at, Vector3 velocity = default)
+        {
+            var moved = at - enemy.transform.position;
+            foreach (var part in new[] { enemy.transform }.Concat(enemy.hurtBoxGroup.hurtBoxes.Select(box => box.transform))) part.position += moved;
+            enemy.characterMotor.velocity = velocity;
+        }
+
         public CameraModePlayerBasic.InstanceData View => (CameraModePlayerBasic.InstanceData)Rig.cameraModeInstanceData;
 
         public void SetView(float yaw, float pitch) { View.pitchYaw = new PitchYawPair(pitch, yaw); }

@@ -14,17 +14,17 @@ namespace AeroLTPlus.Tests
     public class AimTests
     {
         /// <summary>Opens the menu for a frame, applies the page edits given, then closes it for a frame.</summary>
-        static void Page(World world, params Action[] edits)
+        internal static void Page(World world, params Action[] edits)
         {
             AeroltAPI.OpenMenu(); world.Step();
             foreach (var edit in edits) edit();
             AeroltAPI.CloseMenu(); world.Step();
         }
 
-        static Action Tick(World world, string caption) => () => world.Toggle(world.Find(caption));
-        static Action Always(World world) => () => world.Pick(world.Find("<During attack>"), 1);
+        internal static Action Tick(World world, string caption) => () => world.Toggle(world.Find(caption));
+        internal static Action Always(World world) => () => world.Pick(world.Find("<During attack>"), 1);
 
-        static float Number(string text, string pattern) =>
+        internal static float Number(string text, string pattern) =>
             float.Parse(Regex.Match(text, pattern).Groups[1].Value, CultureInfo.InvariantCulture);
 
         [Fact]
