@@ -109,7 +109,6 @@ namespace BepInEx.Configuration
         readonly string path;
         readonly Dictionary<(string, string), string> stored = new Dictionary<(string, string), string>();
         readonly List<ConfigEntryBase> entries = new List<ConfigEntryBase>();
-        public string ConfigFilePath => path;
 
         public ConfigFile(string path, bool saveOnInit)
         {
@@ -161,7 +160,6 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) => SourceName = sourceName;
         void Log(string level, object data) => Console.WriteLine($"[{level,-7}: {SourceName}] {data}");
         public void LogInfo(object data) => Log("Info", data);
-        public void LogMessage(object data) => Log("Message", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
         public void LogDebug(object data) { }

@@ -138,7 +138,6 @@ namespace UnityEngine.SceneManagement
     {
         static Scene active = new Scene { name = "title" };
         public static event UnityAction<Scene, Scene> activeSceneChanged;
-        public static Scene GetActiveScene() => active;
 
         public static void LoadScene(string name)
         {
