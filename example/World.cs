@@ -232,8 +232,7 @@ namespace Example
             {
                 Time.frameCount++; Time.time += Time.deltaTime; Time.unscaledTime += Time.deltaTime;
                 foreach (var enemy in Enemies.Where(enemy => enemy && enemy.characterMotor.velocity != Vector3.zero))
-                    foreach (var part in new[] { enemy.transform }.Concat(enemy.hurtBoxGroup.hurtBoxes.Select(box => box.transform)))
-                        part.position += enemy.characterMotor.velocity * Time.deltaTime;
+                    Place(enemy, enemy.transform.position + enemy.characterMotor.velocity * Time.deltaTime, enemy.characterMotor.velocity);
                 if (PluginObject) PluginObject.SendMessage("Update");
                 Rig.Update();
                 foreach (var aimbot in new[] { PlayerAimbot, EnemyAimbot }.Where(aimbot => aimbot))

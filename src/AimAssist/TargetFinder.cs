@@ -158,7 +158,8 @@ namespace AeroLTPlus.AimAssist
                 float range = offset.magnitude;
                 return range > .0001f && range <= options.Distance && Vector3.Dot(offset / range, forward) >= cone;
             }
-            if (Inside(lead) || !Inside(point)) return Inside(lead) ? lead : point;
+            if (Inside(lead)) return lead;
+            if (!Inside(point)) return point;
             float low = 0, high = 1;
             for (int step = 0; step < 16; step++)
             {
