@@ -353,6 +353,7 @@ internal abstract class MenuSection : IDisposable
             return;
         Root.SetActive(false);
         UnityEngine.Object.Destroy(Root);
+        Root = null;
     }
     /// <summary>
     /// Marks the menu hidden and destroys its root.
