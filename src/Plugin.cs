@@ -55,10 +55,10 @@ namespace AeroLTPlus
             WeakIndicator = file.Bind("Aim", "WeakPointIndicator", true, "Use a small diamond at the chosen sniper target.");
             ActivationKey = file.Bind("Aim", "ActivationKey", KeyCode.LeftAlt, "Key used in Hold key mode.");
             QuickToggle = file.Bind("Aim", "QuickToggle", KeyCode.F8, "Toggle Aim+ during local gameplay.");
-            // These two settings are bound through B, so they carry an inclusive range;
+            // These two settings are bound through BindRange, so they carry an inclusive range;
             // Candidates, for example, defaults to 28 and is kept within 8 to 64.
-            AimCandidates = B(file, "Aim", "Candidates", 28, 8, 64, "Maximum ranked zones in one acquisition pass.");
-            VisibilityRays = B(file, "Aim", "VisibilityRays", 26, 4, 60, "Maximum line-of-sight queries in an acquisition pass.");
+            AimCandidates = BindRange(file, "Aim", "Candidates", 28, 8, 64, "Maximum ranked zones in one acquisition pass.");
+            VisibilityRays = BindRange(file, "Aim", "VisibilityRays", 26, 4, 60, "Maximum line-of-sight queries in an acquisition pass.");
             AimColor = file.Bind("Aim", "TargetColor", new Color(.32f,.84f,1f), "Body marker and cone color.");
             WeakColor = file.Bind("Aim", "WeakPointColor", new Color(1f,.66f,.24f), "Sniper target marker color.");
             EnableBuilds = file.Bind("Builds", "Enabled", true, "Enable the local build library and editor.");
@@ -74,7 +74,7 @@ namespace AeroLTPlus
         /// Works like Bind but wraps the description in a ConfigDescription with an
         /// AcceptableValueRange; T must be IComparable so the range can compare values.
         /// </summary>
-        private static ConfigEntry<T> B<T>(ConfigFile file, string section, string name, T value, T minimum, T maximum, string description) where T : IComparable =>
+        private static ConfigEntry<T> BindRange<T>(ConfigFile file, string section, string name, T value, T minimum, T maximum, string description) where T : IComparable =>
             file.Bind(section, name, value, new ConfigDescription(description, new AcceptableValueRange<T>(minimum, maximum)));
     }
 
@@ -392,7 +392,7 @@ namespace AeroLTPlus
                 Logger.LogError("Could not register AeroLTPlus: " + failure.GetBaseException().Message);
             }
             SceneManager.activeSceneChanged += OnSceneChange;
-            Logger.LogInfo("AeroltPlus 1.0.4 | Aerolt Extension API | Camera hook " + (Aim.Installed ? "ready" : "unavailable"));
+            Logger.LogInfo("AeroltPlus " + Version + " | Aerolt Extension API | Camera hook " + (Aim.Installed ? "ready" : "unavailable"));
         }
 
         private void Update()
