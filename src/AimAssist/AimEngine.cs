@@ -19,7 +19,6 @@ using RoR2;
 using RoR2.CameraModes;
 using RoR2.Projectile;
 using UnityEngine;
-using TargetKind = AeroLTPlus.Core.TargetPoint;
 
 namespace AeroLTPlus.AimAssist
 {
@@ -308,7 +307,7 @@ namespace AeroLTPlus.AimAssist
                 // otherwise a WeakPoint aim point requires weak points and any other point accepts
                 // any hit.
                 weakMode = scoped ? state.Presets.Current.Scope.Weak
-                    : options.Point == TargetKind.WeakPoint ? WeakMode.Required : WeakMode.Any;
+                    : options.Point == TargetPoint.WeakPoint ? WeakMode.Required : WeakMode.Any;
                 finder.Clear();
             }
             if (attack.Blocked) return Suspend(AimPhase.Reload);
@@ -353,7 +352,7 @@ namespace AeroLTPlus.AimAssist
             float selectRange = attacks.BodyId == "LoaderBody" && attack.Slot == SkillSlot.Utility ? 24f : 9f;
             float distance = attack.Kind == AttackKind.Melee ? Mathf.Min(options.Distance, selectRange) : options.Distance;
             // Whole targets are considered only when not scoped and not aiming for weak points.
-            bool whole = !scoped && options.Point != TargetKind.WeakPoint;
+            bool whole = !scoped && options.Point != TargetPoint.WeakPoint;
             if (!finder.Find(view, actualOrigin, current, options, weakMode, distance,
                 config.AimCandidates.Value, config.VisibilityRays.Value,
                 whole, !attack.CameraRay, out point))
