@@ -110,7 +110,7 @@ internal sealed class Catalog : System.IDisposable
         Tier = item.Item.tier.ToString(),
         Dlc = item.Dlc,
         Tags = (item.Item.tags ?? System.Array.Empty<ItemTag>()).Select(tag => tag.ToString()).ToArray()
-    }).ToArray(), 4194304);
+    }).ToArray(), JsonFiles.LibraryLimit);
     /// <summary>
     /// Returns a sprite immediately when one is available; otherwise it starts or reuses an async
     /// load and returns null, and can fill recipient once the load finishes.

@@ -58,10 +58,10 @@ namespace AeroLTPlus.UI
             {
                 // The throw happens before Add, so at the 24-entry limit the list and the active
                 // index are left as they were.
-                if (store.Entries.Count >= 24) throw new InvalidOperationException(L("Preset limit reached.", "Достигнут предел пресетов."));
-                // Round-trips the current preset through JSON to get a separate instance, with a
-                // size cap of 4,194,304 on both the encode and the decode.
-                var copy = JsonFiles.Decode<AimPreset>(JsonFiles.Encode(store.Current, 4 * 1024 * 1024), 4 * 1024 * 1024);
+                if (store.Entries.Count >= AimPresets.Maximum) throw new InvalidOperationException(L("Preset limit reached.", "Достигнут предел пресетов."));
+                // Round-trips the current preset through JSON to get a separate instance, with the
+                // library size cap on both the encode and the decode.
+                var copy = JsonFiles.Decode<AimPreset>(JsonFiles.Encode(store.Current, JsonFiles.LibraryLimit), JsonFiles.LibraryLimit);
                 // Truncates before appending the suffix, so a 60-character name becomes 50
                 // characters plus " copy", 55 in all.
                 copy.Name = copy.Name.Length > 50 ? copy.Name[..50] : copy.Name;

@@ -241,7 +241,7 @@ namespace AeroLTPlus.UI
                 // Splits on commas and newlines, trims each part and drops empty ones. For
                 // example, "a, b,,\nc" becomes ["a","b","c"].
                 var values = value.Split(new[] { ',', '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(input => input.Trim()).Where(input => input.Length > 0).ToArray();
-                if (values.Length > 8) throw new InvalidDataException(L("At most eight alternatives.", "Не больше восьми альтернатив."));
+                if (values.Length > BuildSpec.MaxAlternatives) throw new InvalidDataException(L("At most eight alternatives.", "Не больше восьми альтернатив."));
                 string[] original = item.Alternatives;
                 // Sets the value first and then runs Validate on the whole build. If Validate
                 // throws, the previous array is restored and the exception passed on, so a
@@ -306,8 +306,8 @@ namespace AeroLTPlus.UI
                 add.interactable = !included;
                 void Add()
                 {
-                    // Caps the draft at 128 rows.
-                    if (build.Items.Count >= 128) throw new InvalidOperationException(L("Build item limit reached.", "Достигнут предел строк в сборке."));
+                    // Caps the draft at BuildSpec.MaxRows rows.
+                    if (build.Items.Count >= BuildSpec.MaxRows) throw new InvalidOperationException(L("Build item limit reached.", "Достигнут предел строк в сборке."));
                     build.Items.Add(new BuildItem { Id = entry.Id });
                     // Jumps to the page holding the new last row. For example, adding the 8th item
                     // gives (8-1)/7 = page 1.
@@ -381,7 +381,7 @@ namespace AeroLTPlus.UI
         /// </summary>
         private void Exchange(GameObject root)
         {
-            jsonInput = Field(root, "", json, 131072, null, L("Paste a single build document here.", "Вставьте сюда один JSON-документ сборки."), 128);
+            jsonInput = Field(root, "", json, JsonFiles.ExchangeLimit, null, L("Paste a single build document here.", "Вставьте сюда один JSON-документ сборки."), 128);
             // Keeps the json field current as the user types. SetJson changes the text without
             // firing this listener.
             jsonInput.onValueChanged.AddListener(value => json = value);
@@ -395,8 +395,8 @@ namespace AeroLTPlus.UI
             }
             Field(root, L("JSON file path", "Путь к файлу JSON"), filePath, 1024, value => filePath = value.Trim(), L("Relative names use the mod's transfers folder. You can also paste an absolute path.", "Относительный путь использует папку transfers. Можно указать полный путь."), 29);
             var files = Row(root);
-            // The file read is limited to the same 131072 size as the text field.
-            Button(files, L("Import from File", "Импорт из файла"), () => Run(() => Preview(JsonFiles.Read(TransferPath("build.json"), 131072))));
+            // The file read is limited to the same ExchangeLimit size as the text field.
+            Button(files, L("Import from File", "Импорт из файла"), () => Run(() => Preview(JsonFiles.Read(TransferPath("build.json"), JsonFiles.ExchangeLimit))));
             if (Draft != null) Button(files, L("Export to File", "Экспорт в файл"), () => Run(() => WriteTransfer(TransferPath("build.json"), Draft.Export())));
             Button(files, L("Export item catalog", "Экспорт каталога"), () => Run(() => WriteTransfer(TransferPath("catalog.json"), Plugin.Catalog.Export())));
             exchangeBox = UIFactory.CreateVerticalGroup(root, "Import preview", true, false, true, true, 4);
