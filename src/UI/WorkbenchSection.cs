@@ -363,12 +363,12 @@ internal abstract class MenuSection : IDisposable
 
 public sealed class HelpHover : MonoBehaviour, UnityEngine.EventSystems.IPointerEnterHandler, UnityEngine.EventSystems.IPointerExitHandler
 {
-    Text feedback; string message;
-    internal void Configure(Text label, string tip) { feedback = label; message = tip; }
-    public void OnPointerEnter(UnityEngine.EventSystems.PointerEventData eventData) { if (feedback) feedback.text = message; }
+    Text helpLine; string message;
+    internal void Configure(Text label, string tip) { helpLine = label; message = tip; }
+    public void OnPointerEnter(UnityEngine.EventSystems.PointerEventData eventData) { if (helpLine) helpLine.text = message; }
     /// <summary>
     /// Clears the help line only if it still shows this tip, so moving straight onto another
     /// control keeps the newer tip.
     /// </summary>
-    public void OnPointerExit(UnityEngine.EventSystems.PointerEventData eventData) { if (feedback && feedback.text == message) feedback.text = ""; }
+    public void OnPointerExit(UnityEngine.EventSystems.PointerEventData eventData) { if (helpLine && helpLine.text == message) helpLine.text = ""; }
 }
