@@ -98,7 +98,7 @@ internal sealed class AimPreset
     [DataMember] public string Name;
     [DataMember] public AimOptions Global;
     [DataMember] public ScopeOptions Scope;
-    [DataMember] public System.Collections.Generic.Dictionary<string, AimOptions> Overrides =
+    [DataMember] public Dictionary<string, AimOptions> Overrides =
         new(StringComparer.Ordinal);
 
     internal static AimPreset Default(int index) => index switch

@@ -12,7 +12,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
+using System.Runtime.Serialization.Json;
 using System.Text;
+using System.Xml;
 
 namespace AeroLTPlus.Core;
 
@@ -103,13 +105,13 @@ internal sealed class BuildSpec
     /// type: the root is at depth 0 and its members at depth 1. Checking types here rejects cases
     /// such as a quoted number before the serializer reads the same bytes. Unknown members pass.
     /// </summary>
-    private static void VerifyTypes(System.Xml.XmlDictionaryReader reader)
+    private static void VerifyTypes(XmlDictionaryReader reader)
     {
         reader.MoveToContent();
         Type("object", reader);
         while (reader.Read())
         {
-            if (reader.NodeType != System.Xml.XmlNodeType.Element || reader.Depth != 1) continue;
+            if (reader.NodeType != XmlNodeType.Element || reader.Depth != 1) continue;
             switch (reader.LocalName)
             {
                 case "schemaVersion": Type("number", reader); break;
@@ -123,7 +125,7 @@ internal sealed class BuildSpec
                     {
                         while (rows.Read())
                         {
-                            if (rows.NodeType != System.Xml.XmlNodeType.Element) continue;
+                            if (rows.NodeType != XmlNodeType.Element) continue;
                             var type = rows.GetAttribute("type");
                             if (rows.Depth == 1 && type != "object") throw new InvalidDataException("Each item row must be an object.");
                             if (rows.Depth != 2) continue;
@@ -141,7 +143,7 @@ internal sealed class BuildSpec
                             if (rows.LocalName == "alternatives" && type == "array")
                                 using (var list = rows.ReadSubtree())
                                     while (list.Read())
-                                        if (list.Depth == 1 && list.NodeType == System.Xml.XmlNodeType.Element &&
+                                        if (list.Depth == 1 && list.NodeType == XmlNodeType.Element &&
                                             list.GetAttribute("type") != "string")
                                             throw new InvalidDataException("Each alternative ID must be a string.");
                         }
@@ -155,7 +157,7 @@ internal sealed class BuildSpec
     /// A null type passes only when allowNull is set, which lets optional string members be written
     /// as null.
     /// </summary>
-    private static void Type(string expected, System.Xml.XmlDictionaryReader reader, bool allowNull = false)
+    private static void Type(string expected, XmlDictionaryReader reader, bool allowNull = false)
     {
         var type = reader.GetAttribute("type");
         if (type != expected && !(allowNull && type == "null"))
@@ -294,7 +296,7 @@ internal static class JsonFiles
     private static readonly UTF8Encoding Utf8 = new(false, true);
 
     internal static T Decode<T>(string text, int byteLimit,
-        Action<System.Xml.XmlDictionaryReader> checkTypes = null)
+        Action<XmlDictionaryReader> checkTypes = null)
     {
         if (string.IsNullOrWhiteSpace(text)) throw new InvalidDataException("JSON is empty.");
         // The character count is a cheap first bound, since every char encodes to at least one
@@ -304,7 +306,7 @@ internal static class JsonFiles
         JsonShape.Validate(text);
         var bytes = Utf8.GetBytes(text);
         // Caps nesting at 24 levels and any single string at 32768 characters.
-        var quotas = new System.Xml.XmlDictionaryReaderQuotas
+        var quotas = new XmlDictionaryReaderQuotas
         {
             MaxDepth = 24, MaxStringContentLength = 32768, MaxArrayLength = byteLimit,
             MaxBytesPerRead = 4096, MaxNameTableCharCount = 32768
@@ -312,13 +314,12 @@ internal static class JsonFiles
         // The type check uses its own reader over the same bytes, so the serializer below starts
         // from the beginning.
         if (checkTypes != null)
-            using (var types = System.Runtime.Serialization.Json.JsonReaderWriterFactory
-                .CreateJsonReader(bytes, quotas))
+            using (var types = JsonReaderWriterFactory.CreateJsonReader(bytes, quotas))
                 checkTypes(types);
-        using var reader = System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonReader(bytes, quotas);
+        using var reader = JsonReaderWriterFactory.CreateJsonReader(bytes, quotas);
         var value = Serializer<T>(byteLimit).ReadObject(reader);
         // Refuses any content after the first document.
-        if (reader.Read() && reader.MoveToContent() != System.Xml.XmlNodeType.None)
+        if (reader.Read() && reader.MoveToContent() != XmlNodeType.None)
             throw new InvalidDataException("JSON must contain one document.");
         // A literal null document deserializes to null and is rejected here.
         return value is T typed ? typed : throw new InvalidDataException("JSON document is null.");
@@ -330,7 +331,7 @@ internal static class JsonFiles
     internal static string Encode<T>(T value, int byteLimit = ExchangeLimit)
     {
         using var stream = new MemoryStream();
-        using (var writer = System.Runtime.Serialization.Json.JsonReaderWriterFactory.CreateJsonWriter(
+        using (var writer = JsonReaderWriterFactory.CreateJsonWriter(
             stream, Utf8, false, true, "  "))
             Serializer<T>(byteLimit).WriteObject(writer, value!);
         if (stream.Length > byteLimit)
@@ -342,10 +343,10 @@ internal static class JsonFiles
     /// Never writes type hints and writes dictionaries as plain JSON objects. The item cap scales
     /// with the byte limit: ExchangeLimit gives 32768.
     /// </summary>
-    private static System.Runtime.Serialization.Json.DataContractJsonSerializer Serializer<T>(int limit) =>
-        new(typeof(T), new System.Runtime.Serialization.Json.DataContractJsonSerializerSettings
+    private static DataContractJsonSerializer Serializer<T>(int limit) =>
+        new(typeof(T), new DataContractJsonSerializerSettings
         {
-            EmitTypeInformation = System.Runtime.Serialization.EmitTypeInformation.Never,
+            EmitTypeInformation = EmitTypeInformation.Never,
             MaxItemsInObjectGraph = limit / 4,
             UseSimpleDictionaryFormat = true
         });
