@@ -241,25 +241,25 @@ namespace AeroLTPlus
         /// Any phase not listed here gets the waiting-for-player text; the HoldKey text shows the
         /// configured KeyCode by its enum name.
         /// </summary>
-        internal string Aim(AimAssist.AimPhase phase) => phase switch
+        internal string Aim(AimPhase phase) => phase switch
         {
-            AimAssist.AimPhase.Disabled => Pick("Off", "Выключен"),
-            AimAssist.AimPhase.Unavailable => Pick("Unavailable", "Недоступен"),
-            AimAssist.AimPhase.Inactive => Pick("Waiting for camera input", "Ожидание управления камерой"),
-            AimAssist.AimPhase.Network => Pick("Paused in this lobby", "Пауза в этом лобби"),
-            AimAssist.AimPhase.Interface => Pick("Paused in menus", "Пауза в меню"),
-            AimAssist.AimPhase.Vehicle => Pick("Camera controlled by the game", "Камерой управляет игра"),
-            AimAssist.AimPhase.Interacting => Pick("Interacting", "Взаимодействие"),
-            AimAssist.AimPhase.Reload => Pick("Scope exit or reload", "Выход из прицела или перезарядка"),
-            AimAssist.AimPhase.PresetDisabled => Pick("Disabled by preset or scope settings", "Отключён в пресете или прицеле"),
-            AimAssist.AimPhase.ZeroStrength => Pick("Strength is 0%", "Сила 0%"),
-            AimAssist.AimPhase.Sprint => Pick("Paused while sprinting", "Пауза при спринте"),
-            AimAssist.AimPhase.WaitingForKey => Pick($"Hold {config.ActivationKey.Value}", $"Удерживайте {config.ActivationKey.Value}"),
-            AimAssist.AimPhase.WaitingForAttack => Pick("Waiting for an attack", "Ждёт нажатия атаки"),
-            AimAssist.AimPhase.Locating => Pick("No eligible target in the cone", "В круге нет подходящей цели"),
-            AimAssist.AimPhase.NoCandidate => Pick("No visible target in the cone", "В круге нет видимой цели"),
-            AimAssist.AimPhase.Aligned => Pick("Target acquired", "Цель захвачена"),
-            AimAssist.AimPhase.Correcting => Pick("Correcting", "Корректирует"),
+            AimPhase.Disabled => Pick("Off", "Выключен"),
+            AimPhase.Unavailable => Pick("Unavailable", "Недоступен"),
+            AimPhase.Inactive => Pick("Waiting for camera input", "Ожидание управления камерой"),
+            AimPhase.Network => Pick("Paused in this lobby", "Пауза в этом лобби"),
+            AimPhase.Interface => Pick("Paused in menus", "Пауза в меню"),
+            AimPhase.Vehicle => Pick("Camera controlled by the game", "Камерой управляет игра"),
+            AimPhase.Interacting => Pick("Interacting", "Взаимодействие"),
+            AimPhase.Reload => Pick("Scope exit or reload", "Выход из прицела или перезарядка"),
+            AimPhase.PresetDisabled => Pick("Disabled by preset or scope settings", "Отключён в пресете или прицеле"),
+            AimPhase.ZeroStrength => Pick("Strength is 0%", "Сила 0%"),
+            AimPhase.Sprint => Pick("Paused while sprinting", "Пауза при спринте"),
+            AimPhase.WaitingForKey => Pick($"Hold {config.ActivationKey.Value}", $"Удерживайте {config.ActivationKey.Value}"),
+            AimPhase.WaitingForAttack => Pick("Waiting for an attack", "Ждёт нажатия атаки"),
+            AimPhase.Locating => Pick("No eligible target in the cone", "В круге нет подходящей цели"),
+            AimPhase.NoCandidate => Pick("No visible target in the cone", "В круге нет видимой цели"),
+            AimPhase.Aligned => Pick("Target acquired", "Цель захвачена"),
+            AimPhase.Correcting => Pick("Correcting", "Корректирует"),
             _ => Pick("Waiting for the local player", "Ожидание персонажа")
         };
     }

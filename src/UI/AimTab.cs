@@ -26,7 +26,7 @@ namespace AeroLTPlus.UI
         /// override key, and both fields keep their values across Rebuild. nextStatus holds the
         /// unscaled time before which Tick skips the status refresh.
         /// </summary>
-        string hero; Core.SkillSlot slot; Text status; Toggle enable; float nextStatus;
+        string hero; SkillSlot slot; Text status; Toggle enable; float nextStatus;
 
         protected override void Controls(GameObject root)
         {
@@ -87,7 +87,7 @@ namespace AeroLTPlus.UI
             {
                 // Picking a survivor resets the slot to General and rebuilds, because the slot
                 // selector and override toggle only exist while a survivor is chosen.
-                hero = index == 0 ? null : heroes[index - 1].Id; slot = Core.SkillSlot.General; Rebuild();
+                hero = index == 0 ? null : heroes[index - 1].Id; slot = SkillSlot.General; Rebuild();
             });
             if (hero is not null)
             {
@@ -97,7 +97,7 @@ namespace AeroLTPlus.UI
                 {
                     L("All skills", "Все навыки"), L("Primary (LMB)", "Основной (ЛКМ)"), L("Secondary (RMB)", "Дополнительный (ПКМ)"),
                     L("Utility (Shift)", "Вспомогательный (Shift)"), L("Special (R)", "Особый (R)")
-                }, (int)slot, value => { slot = (Core.SkillSlot)value; Rebuild(); }, L("Uses the game's actual action bindings.", "Учитывает переназначение действий в игре."));
+                }, (int)slot, value => { slot = (SkillSlot)value; Rebuild(); }, L("Uses the game's actual action bindings.", "Учитывает переназначение действий в игре."));
             }
             // The global profile is always editable. A survivor and slot pair is editable only
             // when its override key exists, and Edit relies on that entry being present.
@@ -175,15 +175,15 @@ namespace AeroLTPlus.UI
             // in the presets section.
             if (hero is not null) ActivationControl(root, L("Profile activation", "Активация в профиле"), options.Activation,
                 value => Edit(item => item.Activation = value));
-            // The indices map straight onto Core.Priority, so the captions keep the enum's order.
+            // The indices map straight onto Priority, so the captions keep the enum's order.
             Select(root, L("Target priority", "Приоритет целей"), new[]
             {
                 L("Crosshair", "У прицела"), L("Distance", "По дальности"), L("Elite", "Элита"), L("Boss", "Босс"), L("Lowest health", "Минимум здоровья")
-            }, (int)options.Priority, value => Edit(item => item.Priority = (Core.Priority)value));
+            }, (int)options.Priority, value => Edit(item => item.Priority = (Priority)value));
             Select(root, L("Target point", "Точка наведения"), new[]
             {
                 L("Body center", "Центр тела"), L("Nearest hurtbox", "Ближайшая зона попадания"), L("Actual weak point", "Игровое слабое место")
-            }, (int)options.Point, value => Edit(item => item.Point = (Core.TargetPoint)value));
+            }, (int)options.Point, value => Edit(item => item.Point = (TargetPoint)value));
             Toggle(root, L("Target lock", "Удержание цели"), options.Lock, value => Edit(item => item.Lock = value), L("Keeps a valid target while it stays in range and in the cone.", "Удерживает цель, пока она остаётся видимой в конусе и в пределах дальности."));
             Toggle(root, L("Allow switching while locked", "Переходить на более подходящие цели"), options.Switch, value => Edit(item => item.Switch = value), L("The switch threshold applies while the incumbent is valid.", "Порог действует, пока текущая цель подходит."));
             Toggle(root, L("Visibility check", "Проверка видимости"), options.Visibility, value => Edit(item => item.Visibility = value), L("Checks level geometry and intervening actors.", "Учитывает геометрию уровня и другие цели на линии."));
@@ -205,11 +205,11 @@ namespace AeroLTPlus.UI
 
         /// <summary>
         /// Shared by the global and per-profile selectors; the caller's change callback decides
-        /// which preset field receives the Core.Activation value.
+        /// which preset field receives the Activation value.
         /// </summary>
-        void ActivationControl(GameObject root, string caption, Core.Activation selected, Action<Core.Activation> change) =>
+        void ActivationControl(GameObject root, string caption, Activation selected, Action<Activation> change) =>
             Select(root, caption, new[] { L("Always", "Всегда"), L("Hold key", "Удерживать клавишу"), L("During attack", "При атаке") }, (int)selected,
-                value => change((Core.Activation)value),
+                value => change((Activation)value),
                 L("Always activates as you aim. During attack waits for a skill or an active Railgunner scope.", "«Всегда» работает при наведении. «При атаке» ждёт навык или активный снайперский прицел."));
 
         void Edit(Action<AimOptions> edit) => Save(store =>
