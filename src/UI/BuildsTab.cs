@@ -266,9 +266,9 @@ namespace AeroLTPlus.UI
             // Offers only the tiers and tags that catalog items actually use. Select index 0 means
             // no filter, so index i maps to tiers[i-1] or tags[i-1].
             var tiers = Plugin.Catalog.Items.Select(entry => entry.Item.tier).Distinct().OrderBy(value => value).ToArray();
-            Select(root, L("Rarity", "Редкость"), new[] { L("All tiers", "Все редкости") }.Concat(tiers.Select(TierName)).ToArray(), tier.HasValue ? Array.IndexOf(tiers, tier.Value) + 1 : 0, index => { tier = index > 0 ? tiers[index - 1] : (ItemTier?)null; catalogPage = 0; CatalogResults(); });
+            Select(root, L("Rarity", "Редкость"), new[] { L("All tiers", "Все редкости") }.Concat(tiers.Select(TierName)).ToArray(), tier.HasValue ? Array.IndexOf(tiers, tier.Value) + 1 : 0, index => { tier = index > 0 ? tiers[index - 1] : null; catalogPage = 0; CatalogResults(); });
             var tags = Plugin.Catalog.Items.SelectMany(entry => entry.Item.tags ?? Array.Empty<ItemTag>()).Distinct().OrderBy(value => value).ToArray();
-            Select(root, L("Purpose", "Назначение"), new[] { L("All tags", "Все категории") }.Concat(tags.Select(TagName)).ToArray(), tag.HasValue ? Array.IndexOf(tags, tag.Value) + 1 : 0, index => { tag = index > 0 ? tags[index - 1] : (ItemTag?)null; catalogPage = 0; CatalogResults(); });
+            Select(root, L("Purpose", "Назначение"), new[] { L("All tags", "Все категории") }.Concat(tags.Select(TagName)).ToArray(), tag.HasValue ? Array.IndexOf(tags, tag.Value) + 1 : 0, index => { tag = index > 0 ? tags[index - 1] : null; catalogPage = 0; CatalogResults(); });
             catalogBox = UIFactory.CreateVerticalGroup(root, "Results", true, false, true, true, 4);
             CatalogResults();
         }
