@@ -167,13 +167,12 @@ namespace AeroLTPlus
         private long elapsed, peak, samples;
 
         /// <summary>
-        /// started must be a Stopwatch.GetTimestamp value taken before the measured work; the local
-        /// elapsed hides the field, which is why the field is written through this.
+        /// started must be a Stopwatch.GetTimestamp value taken before the measured work.
         /// </summary>
         internal void Record(long started)
         {
-            long elapsed = System.Diagnostics.Stopwatch.GetTimestamp() - started;
-            this.elapsed += elapsed; peak = Math.Max(peak, elapsed); samples++;
+            long duration = System.Diagnostics.Stopwatch.GetTimestamp() - started;
+            elapsed += duration; peak = Math.Max(peak, duration); samples++;
         }
 
         internal string Format(string tag)
