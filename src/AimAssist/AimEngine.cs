@@ -502,19 +502,19 @@ namespace AeroLTPlus.AimAssist
             if (!rigCamera || !config.EnableAim.Value || (!config.FovIndicator.Value && !config.TargetIndicator.Value)) return;
             var area = rigCamera.pixelRect;
             var color = config.AimColor.Value;
-            var draws = VisiblePhase;
+            var shown = VisiblePhase;
             // The ring is drawn only for phases in which aim could act, not when it is off,
             // blocked or paused by a menu or interaction.
             if (config.FovIndicator.Value && options != null
-                && draws != AimPhase.Unavailable && draws != AimPhase.Inactive && draws != AimPhase.Disabled
-                && draws != AimPhase.NoPlayer && draws != AimPhase.Network && draws != AimPhase.Interface
-                && draws != AimPhase.Interacting)
+                && shown != AimPhase.Unavailable && shown != AimPhase.Inactive && shown != AimPhase.Disabled
+                && shown != AimPhase.NoPlayer && shown != AimPhase.Network && shown != AimPhase.Interface
+                && shown != AimPhase.Interacting)
             {
                 float radius = AimMath.RingRadius(area.height, options.Fov, rigCamera.fieldOfView);
                 // Opacity follows the phase: 0.95 while correcting, 0.77 while searching or
                 // aligned, 0.58 for every other drawn phase.
-                color.a = draws == AimPhase.Correcting ? 0.95f
-                    : draws == AimPhase.Locating || draws == AimPhase.NoCandidate || draws == AimPhase.Aligned ? 0.77f : 0.58f;
+                color.a = shown == AimPhase.Correcting ? 0.95f
+                    : shown == AimPhase.Locating || shown == AimPhase.NoCandidate || shown == AimPhase.Aligned ? 0.77f : 0.58f;
                 // A ring of 1 pixel or less, or wider than half the view's diagonal, is skipped.
                 if (radius > 1f && radius < area.size.magnitude * 0.5f)
                 {
